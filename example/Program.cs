@@ -12,7 +12,7 @@ loader.AddComponent<Plugin>();
 new GameObject("Ground") { transform = { position = new Vector3(0, -0.5f, 0) } }.AddComponent<Collider>().size = new Vector3(100, 1, 100);
 PhotonNetwork.CurrentRoom = new Room { Name = "room1" };
 var characters = new Dictionary<string, Character>(StringComparer.OrdinalIgnoreCase);
-Player me = null;
+var me = new Player { ActorNumber = 1, NickName = "Me" };
 Character Spawn(string name, float x, float z, Player owner, int viewID, bool bot = false, bool zombie = false)
 {
     var go = new GameObject(name) { transform = { position = new Vector3(x, 1, z) } };
@@ -23,7 +23,6 @@ Character Spawn(string name, float x, float z, Player owner, int viewID, bool bo
     (c.refs.view.Owner, c.refs.view.ViewID) = (owner ?? me, viewID);
     return characters[name] = c;
 }
-me = new Player { ActorNumber = 1, NickName = "Me" };
 var ana = new Player { ActorNumber = 2, NickName = "Ana" };
 ana.CustomProperties["ptrolls"] = Plugin.Version;   // her own copy of the plugin tags her so
 Character.localCharacter = Spawn("Me", 0, 0, me, 1001);
@@ -40,6 +39,7 @@ var input = new GameObject("Input").AddComponent<CharacterInput>();
 var campfire = new GameObject("Campfire").AddComponent<Campfire>();
 Character lookAt = characters["Ana"];
 string shown = null;
+var heldKeys = new[] { KeyCode.W, KeyCode.A, KeyCode.S, KeyCode.D, KeyCode.Mouse0, KeyCode.Mouse1 };
 
 Frame();   // the game runs before anyone types, so the plugin marks the host's own player
 for (string line; (line = Console.ReadLine()) != null;)
@@ -85,7 +85,7 @@ void Frame()
     PhotonNetwork.NetworkingClient.Service();
     loader.SendMessage("Update");
     input.Sample();
-    if (new[] { KeyCode.W, KeyCode.A, KeyCode.S, KeyCode.D, KeyCode.Mouse0, KeyCode.Mouse1 }.Any(Input.keys.Contains))
+    if (heldKeys.Any(Input.keys.Contains))
         Console.WriteLine($"input: move {input.movementInput} primary {input.usePrimaryIsPressed} secondary {input.useSecondaryIsPressed}");
     GUI.labels.Clear();
     loader.SendMessage("OnGUI");
