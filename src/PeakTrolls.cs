@@ -7,12 +7,8 @@
  */
 using System;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using GUI = UnityEngine.GUI;
-using Vector3 = UnityEngine.Vector3;
-using Random = UnityEngine.Random;
 
 namespace PeakTrolls;
 

@@ -130,8 +130,6 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
     }
 
-    public static class Random { }
-
     // an axis-aligned box of the given size around its transform's position
     public class Collider : Component
     {
