@@ -384,10 +384,10 @@ namespace PeakTrolls
             {
                 x.refs.view.RPC("WarpPlayerRPC", RpcTarget.All, dest, true);
                 if (HasMod(x))
-                    Send(NotifyOnly, x.refs.view.Owner.ActorNumber, 2f, 0f, 0f, 0f);
+                    Send(NotifyOnly, x.refs.view.Owner.ActorNumber, (float)Power.Swap, 0f, 0f, 0f);
             }
             else if (HasMod(x))
-                Send(2, x.refs.view.Owner.ActorNumber, dest.x, dest.y, dest.z, 0f);
+                Send((byte)Power.Swap, x.refs.view.Owner.ActorNumber, dest.x, dest.y, dest.z, 0f);
             else
                 Send(SwapRelay, PhotonNetwork.MasterClient.ActorNumber, dest.x, dest.y, dest.z, x.refs.view.ViewID);
         }
@@ -429,11 +429,11 @@ namespace PeakTrolls
             {
                 target.refs.view.RPC("WarpPlayerRPC", RpcTarget.All, mine, true);
                 if (HasMod(target))
-                    Send(NotifyOnly, target.refs.view.Owner.ActorNumber, 2f, 0f, 0f, 0f);
+                    Send(NotifyOnly, target.refs.view.Owner.ActorNumber, (float)Power.Swap, 0f, 0f, 0f);
             }
             else if (HasMod(target))
             {
-                Send(2, target.refs.view.Owner.ActorNumber, mine.x, mine.y, mine.z, 0f);
+                Send((byte)Power.Swap, target.refs.view.Owner.ActorNumber, mine.x, mine.y, mine.z, 0f);
             }
             else if (HasMod(PhotonNetwork.MasterClient))
             {
@@ -499,7 +499,7 @@ namespace PeakTrolls
                     return;
                 }
 
-                if (type == NotifyOnly) { Toast(Victim((Power)(byte)value, ShowNames() ? name : "Someone")); return; }
+                if (type == NotifyOnly) { Toast(Victim((Power)value, ShowNames() ? name : "Someone")); return; }
 
                 var p = (Power)type;
                 var me = Character.localCharacter;
